@@ -23,16 +23,18 @@ namespace MansionBuild.Tests
     /// <summary>Each test starts in a freshly loaded main scene with its own save folder, bank 50,000 and cash 30,000.</summary>
     public abstract class World : IDisposable
     {
-        static bool _started;
+        protected static string Started;
         protected readonly StringWriter Log = new StringWriter();
         const string Lot_ = "ws_mb_mb_lot";
 
         protected World()
         {
             Console.SetOut(Log);
-            if (!_started)
+            if (Started == null)
+            {
                 Host.Start(Directory.CreateTempSubdirectory("mb-tests").FullName);
-            _started = true;
+                Started = Log.ToString();
+            }
             if (SceneManager.GetActiveScene().name == "Main")
                 MelonHost.UnloadScene();
             Host.Save = Directory.CreateTempSubdirectory("mb-save").FullName;
@@ -57,7 +59,7 @@ namespace MansionBuild.Tests
         [Fact]
         public void StartGatesTheBuildersAimUntilTheLotIsOwned()
         {
-            Assert.Contains("House Builder gate on 2 builder(s).", Log.ToString());
+            Assert.Contains("House Builder gate on 2 builder(s).", Started);
             string problem = null;
             var inLot = new Vector3(3f, Lot.TopY, 154f);
             Assert.False(new HouseBuilder.Building().Aim(inLot, ref problem));
@@ -76,7 +78,7 @@ namespace MansionBuild.Tests
             Assert.Contains("lot built (top -3.85, link from z 114.0), for sale.", Log.ToString());
             var dumpster = UnityEngine.Object.FindObjectsOfType<Transform>().Single(t => t.name == "Small warehouse").GetChild(0).gameObject;
             Assert.False(dumpster.activeSelf);
-            Assert.False(UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.name == "Tree (12)"));
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "Tree (12)");
             var root = Lot.Root;
             Assert.NotNull(root);
             Assert.Equal(3, UnityEngine.AI.NavMesh.Links.Count);
