@@ -303,7 +303,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        bool? _set;
+        bool _set;
         Bounds _bounds;
         public bool enabled = true;
         public Material sharedMaterial;
@@ -315,7 +315,7 @@ namespace UnityEngine
         {
             get
             {
-                if (_set == true) return _bounds;
+                if (_set) return _bounds;
                 var mesh = GetComponent<MeshFilter>()?.sharedMesh;
                 return mesh != null ? transform.World(mesh.bounds) : new Bounds(transform.position, Vector3.zero);
             }
