@@ -153,6 +153,35 @@ namespace MansionBuild.Tests
         }
 
         [Fact]
+        public void HoldingSomethingToBuildInTheUnownedLotRemindsThenWaits30s()
+        {
+            Run("move 3 -3.85 154");
+            Run("frames 1");
+            Assert.DoesNotContain(Notes, n => n.StartsWith("Buy the lot first"));
+            Run("hold");
+            Run("frames 1");
+            Assert.Single(Notes, n => n.StartsWith("Buy the lot first: Items only go on the Mansion Build Property once you own it."));
+            InstanceFinder.IsServer = false;
+            Run("frames 295");
+            Assert.Single(Notes, n => n.StartsWith("Buy the lot first"));
+            Run("frames 10");
+            Assert.StartsWith("Buy the lot first: Items only go on the Mansion Build Property once the host buys it", Notes.Last());
+        }
+
+        [Fact]
+        public void ALampIsHiddenWhileABuiltPieceStandsAtItsPost()
+        {
+            var lamp = Lot.Root.GetComponentsInChildren<Transform>(true).Single(t => t.name == "MB_Lamp_0").gameObject;
+            Lot.Buy();
+            Run("piece hb wall -11.25 -3.85 169.25");
+            Run("frames 16");
+            Assert.False(lamp.activeSelf);
+            UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<Transform>().Single(t => t.name == "HB_Placed_wall").gameObject);
+            Run("frames 16");
+            Assert.True(lamp.activeSelf);
+        }
+
+        [Fact]
         public void AGuestIsOnlyToldTheHostCanBuy()
         {
             InstanceFinder.IsServer = false;
@@ -208,6 +237,20 @@ namespace MansionBuild.Tests
             // a vanilla property's employee loads at once
             new CleanerLoader().Load(new DynamicSaveData { BaseData = "{\"AssignedProperty\": \"storageunit\"}" });
             Assert.Single(Singleton<PropertyManager>.Instance.GetProperty("storageunit").GetComponentsInChildren<Transform>(true), t => t.name == "Cleaner");
+        }
+
+        [Fact]
+        public void PlacedItemsAreBroughtBackAfterASaveAndALoad()
+        {
+            Lot.Buy();
+            Run("frames 21");
+            Run("mb_place mb_lot table 2 3");
+            var at = Copy.BuildableItems[0].transform.position;
+            Run("save");
+            Run("load");
+            Run("frames 40");
+            Assert.Contains("Properties: Mansion Build Property brought back 1 saved object(s).", Log.ToString());
+            Assert.Equal(at, Copy.BuildableItems.Single().transform.position);
         }
 
         [Fact]

@@ -4,6 +4,7 @@
 // the console. Each keeps and changes its own fields and files; nothing here draws or networks.
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -186,7 +187,10 @@ namespace Il2CppScheduleOne.EntityFramework
         public string GUID;
     }
 
-    public class GridItem : BuildableItem { }
+    public class GridItem : BuildableItem
+    {
+        public Vector2 OriginCoordinate;
+    }
 }
 
 namespace Il2CppScheduleOne.Building
@@ -205,6 +209,7 @@ namespace Il2CppScheduleOne.Building
             var gi = new GameObject(item.Definition.Name ?? item.Definition.ID).AddComponent<GridItem>();
             gi.ItemInstance = item;
             gi.GUID = guid;
+            gi.OriginCoordinate = originCoordinate;
             gi.transform.SetParent(grid.transform, false);
             gi.transform.localPosition = tile.transform.localPosition;
             tile.BuildableOccupants.Add(gi);
@@ -261,7 +266,7 @@ namespace Il2CppScheduleOne.Persistence.Datas
 
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
-    /// <summary>Places a saved item: BaseData names ItemID, Property and the tile X and Y.</summary>
+    /// <summary>Places a saved item: BaseData names ItemID, Property, the Grid's GUID and the tile X and Y.</summary>
     public class BuildableItemLoader : Il2CppSystem.Object
     {
         public virtual void Load(DynamicSaveData data)
@@ -269,7 +274,7 @@ namespace Il2CppScheduleOne.Persistence.Loaders
             var j = JsonDocument.Parse(data.BaseData).RootElement;
             var p = Singleton<Property.PropertyManager>.Instance.GetProperty(j.GetProperty("Property").GetString());
             NetworkSingleton<Building.BuildManager>.Instance.CreateGridItem(Registry.GetItem(j.GetProperty("ItemID").GetString()).GetDefaultInstance(1),
-                p.Grids[0], new Vector2(j.GetProperty("X").GetInt32(), j.GetProperty("Y").GetInt32()), 0, Guid.NewGuid().ToString(), null);
+                p.Grids.First(g => g._guid == j.GetProperty("Grid").GetString()), new Vector2(j.GetProperty("X").GetInt32(), j.GetProperty("Y").GetInt32()), 0, Guid.NewGuid().ToString(), null);
         }
     }
 
@@ -367,7 +372,7 @@ namespace Il2CppScheduleOne.Property
             return null;
         }
 
-        /// <summary>One file per property in the folder's Properties folder.</summary>
+        /// <summary>One file per property in the folder's Properties folder, with its placed items as saved objects.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void WriteData(string parentFolderPath)
         {
@@ -378,7 +383,11 @@ namespace Il2CppScheduleOne.Property
             {
                 if (p == null) continue;
                 string file = p.propertyName + ".json";
-                File.WriteAllText(Path.Combine(dir, file), JsonSerializer.Serialize(new { p.PropertyCode, p.IsOwned }));
+                var objects = new System.Collections.Generic.List<object>();
+                foreach (var b in p.BuildableItems)
+                    if (b is GridItem g && g != null)
+                        objects.Add(new { DataType = "BuildableItemData", BaseData = JsonSerializer.Serialize(new { ItemID = g.ItemInstance.Definition.ID, Property = p.PropertyCode, Grid = g.GetComponentInParent<Grid>()._guid, X = (int)g.OriginCoordinate.x, Y = (int)g.OriginCoordinate.y }) });
+                File.WriteAllText(Path.Combine(dir, file), JsonSerializer.Serialize(new { p.PropertyCode, p.IsOwned, Objects = objects }));
                 _written.Add(file);
             }
         }

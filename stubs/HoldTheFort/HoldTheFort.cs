@@ -1,4 +1,4 @@
-// Stand-in for HoldTheFort, another mod: a builder that places pieces, keeps the areas other mods
+// Stand-in for HoldTheFort, another mod: a builder that aims and places pieces, keeps the areas other mods
 // open to building, and says whether this game is a guest's. The mod reaches it by reflection only.
 using System;
 using System.Collections.Generic;
@@ -12,6 +12,20 @@ namespace HoldTheFort
         /// <summary>Whether a piece may go at pos; the stand-in's builder takes every spot.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Aim(Vector3 pos, ref string problem) => true;
+
+        /// <summary>Aims the piece at pos and, when Aim takes the spot, places it there and lists it; returns the problem, or what was placed.</summary>
+        public string Place(string id, Vector3 pos)
+        {
+            string problem = null;
+            if (!Aim(pos, ref problem))
+                return problem;
+            var go = new GameObject("HTF_Placed_" + id);
+            go.transform.position = pos;
+            go.AddComponent<BoxCollider>();
+            Placement.All.Add(new Placement { Go = go, Spec = new PieceSpec { Id = id } });
+            Placement.Version++;
+            return "placed " + go.name + " at " + pos;
+        }
     }
 
     public class PieceSpec

@@ -6,12 +6,19 @@
 //   move <x> <y> <z>     put the player there
 //   frames <n>           run n frames of 0.1 s
 //   use                  press the use key for one frame
-//   money <bank> <cash>  set the balances
+//   money <bank> <cash>  set the balances; money alone prints them
+//   piece <hb|htf> <piece id> <x> <y> <z>
+//                        that builder aims a piece there and places it if it may
+//   hold, hold off       take something to build in hand, or put it away
+//   guest, host          the game becomes a guest's, or the host's
+//   staff <kind> <code>  the game's loader of that kind (Botanist, Chemist, Cleaner, Packager)
+//                        loads a saved employee of that property
 //   save                 save the game
 //   load                 leave the scene, load it again and load the saved properties
 //   leave                leave the scene
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using Il2CppFishNet;
@@ -35,7 +42,7 @@ public static class Host
 {
     public static string Save;
     public static MoneyManager Money;
-    static int _shown;
+    static int _shown, _lamps;
 
     static void Main()
     {
@@ -82,7 +89,18 @@ public static class Host
             case "move": Player.Local.transform.position = new Vector3(float.Parse(w[1]), float.Parse(w[2]), float.Parse(w[3])); break;
             case "frames": for (int i = int.Parse(w[1]); i > 0; i--) MelonHost.Frame(0.1f); break;
             case "use": Input.Down.Add(KeyCode.E); MelonHost.Frame(0.1f); break;
+            case "money" when w.Length == 1: Console.WriteLine($"Bank ${Money.onlineBalance:N0}, cash ${Money.cashBalance:N0}"); break;
             case "money": Money.onlineBalance = float.Parse(w[1]); Money.cashBalance = float.Parse(w[2]); break;
+            case "piece":
+                var at = new Vector3(float.Parse(w[3]), float.Parse(w[4]), float.Parse(w[5]));
+                Console.WriteLine(w[1] == "hb" ? new HouseBuilder.Building().Place(w[2], at) : new HoldTheFort.Building().Place(w[2], at));
+                break;
+            case "hold": NetworkSingleton<BuildManager>.Instance.currentBuildHandler = w.Length > 1 ? null : new GameObject("Build handler"); break;
+            case "guest": case "host": InstanceFinder.IsServer = w[0] == "host"; HoldTheFort.FortifyApi.IsGuest = w[0] == "guest"; break;
+            case "staff":
+                var loader = (EmployeeLoader)Activator.CreateInstance(typeof(EmployeeLoader).Assembly.GetType("Il2CppScheduleOne.Persistence.Loaders." + w[1] + "Loader"));
+                loader.Load(new DynamicSaveData { BaseData = JsonSerializer.Serialize(new { AssignedProperty = w[2] }) });
+                break;
             case "save": Singleton<SaveManager>.Instance.Save(); break;
             case "load": MelonHost.UnloadScene(); Scene(); break;
             case "leave": MelonHost.UnloadScene(); break;
@@ -101,7 +119,9 @@ public static class Host
             {
                 var json = File.ReadAllText(f);
                 var j = JsonDocument.Parse(json).RootElement;
-                Singleton<PropertyManager>.Instance.LoadProperty(new PropertyData { PropertyCode = j.GetProperty("PropertyCode").GetString(), IsOwned = j.GetProperty("IsOwned").GetBoolean() }, json);
+                var objects = j.TryGetProperty("Objects", out var saved) ? saved.EnumerateArray().Select(o => new DynamicSaveData { DataType = o.GetProperty("DataType").GetString(), BaseData = o.GetProperty("BaseData").GetString() }) : Enumerable.Empty<DynamicSaveData>();
+                Singleton<PropertyManager>.Instance.LoadProperty(new PropertyData { PropertyCode = j.GetProperty("PropertyCode").GetString(), IsOwned = j.GetProperty("IsOwned").GetBoolean(),
+                    Objects = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<DynamicSaveData>(objects.ToArray()) }, json);
             }
         MelonHost.Frame(0.1f);
     }
@@ -175,9 +195,12 @@ public static class Host
         Property.UnownedProperties.Add(p);
     }
 
-    // what the game shows: new notifications and the prompt drawn last frame
+    // what the game shows: new notifications, the lot's lamps standing when their count changes and the prompt drawn last frame
     static void Show()
     {
+        int lamps = UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name.StartsWith("MB_Lamp_"));
+        if (lamps != _lamps)
+            Console.WriteLine("[Scene] lamps standing: " + (_lamps = lamps));
         var sent = Singleton<NotificationsManager>.Instance.Sent;
         for (; _shown < sent.Count; _shown++)
             Console.WriteLine("[Notification] " + sent[_shown]);

@@ -1,4 +1,4 @@
-// Stand-in for House Builder, another mod: a builder that places house parts and restores its own
+// Stand-in for House Builder, another mod: a builder that aims and places house parts and restores its own
 // floor grids on a property. The mod reaches it by reflection only.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -12,6 +12,18 @@ namespace HouseBuilder
         /// <summary>Whether a part may go at pos; the stand-in's builder takes every spot.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Aim(Vector3 pos, ref string problem) => true;
+
+        /// <summary>Aims the part at pos and, when Aim takes the spot, places it there; returns the problem, or what was placed.</summary>
+        public string Place(string id, Vector3 pos)
+        {
+            string problem = null;
+            if (!Aim(pos, ref problem))
+                return problem;
+            var go = new GameObject("HB_Placed_" + id);
+            go.transform.position = pos;
+            go.AddComponent<BoxCollider>();
+            return "placed " + go.name + " at " + pos;
+        }
     }
 
     public static class FloorGrids
