@@ -921,7 +921,7 @@ namespace MansionBuild
             NavClear();
             try { FybApi.RemoveBuildArea("mansion_build_lot"); } catch { }
             RestoreHidden();
-            if (Root != null) UnityEngine.Object.Destroy(Root);
+            if (Root != null) UnityEngine.Object.DestroyImmediate(Root);
             Root = null;
             Built = false;
             _signText = null;

@@ -1554,7 +1554,7 @@ namespace MansionBuild
             try { FortifyApi.RemoveBuildArea("mansion_build_lot"); } catch { }
             RestoreHidden();
             if (Root != null)
-                UnityEngine.Object.Destroy(Root);
+                UnityEngine.Object.DestroyImmediate(Root);
             Root = null;
             Built = false;
             _signText = null;
