@@ -192,7 +192,7 @@ namespace MansionBuild
         /// scene root has a name starting with HTF_Placed or HB_Placed, or a BuildableItem sits on
         /// it or on a parent. A throwing component lookup counts as not placed.
         /// </summary>
-        static bool Built_(Collider c)
+        static bool Placed(Collider c)
         {
             for (Transform t = c.transform; t != null; t = t.parent)
             {
@@ -219,21 +219,20 @@ namespace MansionBuild
                 GameObject g = lamp.go;
                 if (g == null)
                     continue;
-                // lit here means blocked: true hides the lamp.
-                bool lit = false;
+                bool blocked = false;
                 var rot = Quaternion.Euler(0f, lamp.yaw, 0f);
                 // The first box covers the post: centred 2.9 m up with a half height of 2.8, so it
                 // spans 0.1 to 5.7 m above the base and is 0.9 m square. The lamp's own colliders
                 // are excluded, so the post never blocks itself.
                 foreach (var o in Physics.OverlapBox(lamp.pt + Vector3.up * 2.9f, new Vector3(0.45f, 2.8f, 0.45f), Quaternion.identity, ~0, QueryTriggerInteraction.Ignore))
                 {
-                    if (o != null && !o.transform.IsChildOf(g.transform) && Built_(o))
+                    if (o != null && !o.transform.IsChildOf(g.transform) && Placed(o))
                     {
-                        lit = true;
+                        blocked = true;
                         break;
                     }
                 }
-                if (!lit)
+                if (!blocked)
                 {
                     // The second box follows the arm. It is centred 1.2 m out along dir at 5.45 m
                     // up and turned by the lamp's yaw. Being 2.5 m long, it reaches from -0.05 to
@@ -241,17 +240,17 @@ namespace MansionBuild
                     var bulb = lamp.pt + Vector3.up * 5.45f + lamp.dir * 1.2f;
                     foreach (var o in Physics.OverlapBox(bulb, new Vector3(0.3f, 0.25f, 1.25f), rot, ~0, QueryTriggerInteraction.Ignore))
                     {
-                        if (o != null && !o.transform.IsChildOf(g.transform) && Built_(o))
+                        if (o != null && !o.transform.IsChildOf(g.transform) && Placed(o))
                         {
-                            lit = true;
+                            blocked = true;
                             break;
                         }
                     }
                 }
                 // SetActive is called only when the state must change: a blocked active lamp goes
                 // off, and a clear inactive one comes back.
-                if (g.activeSelf == lit)
-                    g.SetActive(!lit);
+                if (g.activeSelf == blocked)
+                    g.SetActive(!blocked);
             }
         }
 
@@ -271,7 +270,7 @@ namespace MansionBuild
             Material lens = PrivonorCommon.FortifyApi.Glow("mb_lamp_lens", new Color(1f, 0.88f, 0.62f));
             // y0 is the main lot's centre, (3, TopY, 154); p0 is a yard point at x 8, midway
             // between LinkZ0 and MainZ0. The arms point toward these.
-            Vector3 c = t.position, y0 = new Vector3((MainX0 + LinkX1) * 0.5f, TopY, 154f), p0 = new Vector3(8f, TopY, (LinkZ0 + MainZ0) * 0.5f);
+            Vector3 c = t.position, y0 = new Vector3((MainX0 + MainX1) * 0.5f, TopY, 154f), p0 = new Vector3(8f, TopY, (LinkZ0 + MainZ0) * 0.5f);
             // Four posts stand 0.75 m inside the main lot's corners and two on the yard's south
             // edge. Example: the post at (-11.25, 169.25) aims at y0, giving dir along (14.25, 0,
             // -15.25) normalised and a yaw near 137 degrees.
@@ -310,12 +309,12 @@ namespace MansionBuild
                 // The light sits 0.3 m below the head's centre, under the lens, with a range of 16
                 // m and no shadows.
                 lg.transform.localPosition = pt + Vector3.up * 5.1f + dir * 1.8f;
-                var spot = lg.AddComponent<Light>();
-                spot.type = LightType.Point;
-                spot.range = 16f;
-                spot.intensity = 1.5f;
-                spot.color = new Color(1f, 0.86f, 0.68f);
-                spot.shadows = LightShadows.None;
+                var light = lg.AddComponent<Light>();
+                light.type = LightType.Point;
+                light.range = 16f;
+                light.intensity = 1.5f;
+                light.color = new Color(1f, 0.86f, 0.68f);
+                light.shadows = LightShadows.None;
                 n++;
             }
             MansionCore.Log?.Msg("Mansion: " + n + " lamps light the lot at night.");
@@ -567,10 +566,10 @@ namespace MansionBuild
                     var lm = new Mesh { vertices = lv.ToArray(), triangles = lt.ToArray() };
                     lm.RecalculateNormals();
                     lm.RecalculateBounds();
-                    var deckGo = new GameObject("DriveLine");
-                    deckGo.transform.SetParent(root, false);
-                    deckGo.AddComponent<MeshFilter>().sharedMesh = lm;
-                    deckGo.AddComponent<MeshRenderer>().sharedMaterial = stripe;
+                    var lineGo = new GameObject("DriveLine");
+                    lineGo.transform.SetParent(root, false);
+                    lineGo.AddComponent<MeshFilter>().sharedMesh = lm;
+                    lineGo.AddComponent<MeshRenderer>().sharedMaterial = stripe;
                 }
             }
 
@@ -646,7 +645,7 @@ namespace MansionBuild
             catch { }
             var settings = NavMesh.GetSettingsByID(agent);
             var sources = new Il2CppSystem.Collections.Generic.List<NavMeshBuildSource>();
-            sources.Add(SlabSource(MainX0, LinkX1, MainZ0, MainZ1));
+            sources.Add(SlabSource(MainX0, MainX1, MainZ0, MainZ1));
             // the south yard overlaps the main slab a little so both build as one surface
             sources.Add(SlabSource(LinkX0, LinkX1, LinkZ0, MainZ0 + 0.5f));
             // The bake bounds pad the combined area by 3 m on each side and give it 8 m of height;
@@ -682,7 +681,7 @@ namespace MansionBuild
             AddLink(start, new Vector3(RampX1 + 1.2f, TopY, DriveZ), 3.1f, agent);
             // Carving boxes below the deck, one per slab, cut away walkable area lying under the
             // lot.
-            Carve(root, MainX0, LinkX1, MainZ0, MainZ1);
+            Carve(root, MainX0, MainX1, MainZ0, MainZ1);
             Carve(root, LinkX0, LinkX1, LinkZ0, MainZ0);
             CarveWallTops(root);
             MansionCore.Log?.Msg("Mansion: walk surface on the lot for people and raiders, with ways on from the street and the driveway.");
@@ -783,13 +782,13 @@ namespace MansionBuild
         {
             var go = new GameObject("MB_UnderCarve");
             go.transform.SetParent(root, false);
-            float underTop = MainX0;
-            float underBottom = TopY - 0.45f;
-            go.transform.position = new Vector3((x0 + x1) * 0.5f, (underTop + underBottom) * 0.5f, (z0 + z1) * 0.5f);
+            float underBottom = Seabed - 1f;
+            float underTop = TopY - 0.45f;
+            go.transform.position = new Vector3((x0 + x1) * 0.5f, (underBottom + underTop) * 0.5f, (z0 + z1) * 0.5f);
             var ob = go.AddComponent<NavMeshObstacle>();
             ob.shape = NavMeshObstacleShape.Box;
             ob.center = Vector3.zero;
-            ob.size = new Vector3(x1 - x0 - 0.2f, underBottom - underTop, z1 - z0 - 0.2f);
+            ob.size = new Vector3(x1 - x0 - 0.2f, underTop - underBottom, z1 - z0 - 0.2f);
             ob.carving = true;
             ob.carveOnlyStationary = false;
         }
@@ -893,11 +892,11 @@ namespace MansionBuild
 
                 // The first enabled renderer under the merge, read before it is turned off, so
                 // kept pieces can copy its receiveShadows.
-                Renderer helper = null;
+                Renderer firstMerged = null;
                 foreach (var hr in merge.GetComponentsInChildren<Renderer>(true))
                     if (hr.enabled)
                         {
-                            helper = hr;
+                            firstMerged = hr;
                             break;
                     }
 
@@ -924,32 +923,32 @@ namespace MansionBuild
                     if (own.Count == 0)
                         continue;
                         // keep the segment's LOD0 renderers, or failing that its nearest level
-                        var vals = new HashSet<IntPtr>();
+                        var keep = new HashSet<IntPtr>();
                         var lg = seg.GetComponentInChildren<LODGroup>(true);
                         if ((UnityEngine.Object)lg != null)
                         {
                         try { var lods = lg.GetLODs(); if (lods != null && lods.Length > 0)
                                 foreach (var r in lods[0].renderers)
                                     if (r != null && own.Exists(x => x.Pointer == r.Pointer))
-                                        vals.Add(r.Pointer); } catch { }
+                                        keep.Add(r.Pointer); } catch { }
                         }
                         // Without LOD0 data, every renderer at the lowest LodIndex is kept; e.g.
                         // pieces named LOD1 and LOD2 keep only the LOD1 ones.
-                        if (vals.Count == 0)
+                        if (keep.Count == 0)
                         {
                         int near = int.MaxValue;
                         foreach (var r in own)
                             near = Math.Min(near, LodIndex(r.name));
                         foreach (var r in own)
                             if (LodIndex(r.name) == near)
-                                vals.Add(r.Pointer);
+                                keep.Add(r.Pointer);
                     }
 
                     if (log == null)
-                        log = seg.name + ": " + own.Count + " mesh(es), " + vals.Count + " kept";
+                        log = seg.name + ": " + own.Count + " mesh(es), " + keep.Count + " kept";
                     foreach (var r in own)
                     {
-                        if (vals.Contains(r.Pointer)) { kept.Add(r);
+                        if (keep.Contains(r.Pointer)) { kept.Add(r);
                             continue; }
                         if (r.enabled) { r.enabled = false; _rOff.Add(r); off++; }
                     }
@@ -971,7 +970,7 @@ namespace MansionBuild
                     n++;
                     // Kept pieces cast no shadows and take receiveShadows from the merge's first
                     // renderer, or true when there was none.
-                    try { r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = helper != null ? helper.receiveShadows : true; } catch { }
+                    try { r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = firstMerged != null ? firstMerged.receiveShadows : true; } catch { }
                     try { r.lightProbeUsage = LightProbeUsage.BlendProbes; } catch { }
                 }
 
@@ -1170,7 +1169,7 @@ namespace MansionBuild
                 Root = new GameObject("MansionBuildProperty");
                 // Root sits at the main lot's centre, (3, TopY, 154); Box converts world corners
                 // into its local space.
-                Root.transform.position = new Vector3((MainX0 + LinkX1) * 0.5f, TopY, (MainZ0 + MainZ1) * 0.5f);
+                Root.transform.position = new Vector3((MainX0 + MainX1) * 0.5f, TopY, (MainZ0 + MainZ1) * 0.5f);
                 var root = Root.transform;
                 Material slab = PrivonorCommon.FortifyApi.Mat("mb_wall", new Color(0.40f, 0.39f, 0.37f), 0f, 0.10f);
                 Material grass = PrivonorCommon.FortifyApi.Mat("mb_lawn", new Color(0.20f, 0.31f, 0.15f), 0f, 0.05f);
@@ -1316,7 +1315,7 @@ namespace MansionBuild
         /// </summary>
         static void ClearTrees()
         {
-            float cx = (MainX0 + LinkX1) * 0.5f;
+            float cx = (MainX0 + MainX1) * 0.5f;
             float cz = (MainZ0 + MainZ1) * 0.5f;
             float sx = 7.5f, sz = 8f;
             float r = Mathf.Sqrt(sx * sx + sz * sz) + 0.5f;
