@@ -495,12 +495,11 @@ namespace MansionBuild
                     // deck edge and sits at lo + 0.154, which is the ground plus 4 mm. Elsewhere
                     // the skirt hangs straight down to lo, or to at least 5 cm below the deck.
                     bool street = xs[i] <= xStreet + 0.01f;
-                    float a0 = street ? half + 1.5f : half;
-                    float a1 = a0;
+                    float edge = street ? half + 1.5f : half;
                     float by = street ? lo[i - 1] + 0.154f : Mathf.Min(lo[i - 1], h[i - 1] - 0.05f);
                     float bt = street ? lo[i] + 0.154f : Mathf.Min(lo[i], h[i] - 0.05f);
                     Quad(new Vector3(xs[i - 1], h[i - 1], zc + side * half), new Vector3(xs[i], h[i], zc + side * half),
-                         new Vector3(xs[i], bt, zc + side * a1), new Vector3(xs[i - 1], by, zc + side * a0));
+                         new Vector3(xs[i], bt, zc + side * edge), new Vector3(xs[i - 1], by, zc + side * edge));
                 }
             // end cap at the lot
             Quad(new Vector3(xs[cols - 1], h[cols - 1], zc - half), new Vector3(xs[cols - 1], h[cols - 1], zc + half),
@@ -925,7 +924,7 @@ namespace MansionBuild
                         // keep the segment's LOD0 renderers, or failing that its nearest level
                         var keep = new HashSet<IntPtr>();
                         var lg = seg.GetComponentInChildren<LODGroup>(true);
-                        if ((UnityEngine.Object)lg != null)
+                        if (lg != null)
                         {
                         try { var lods = lg.GetLODs(); if (lods != null && lods.Length > 0)
                                 foreach (var r in lods[0].renderers)
@@ -1212,12 +1211,12 @@ namespace MansionBuild
                 Material asph = PrivonorCommon.FortifyApi.Mat("mb_walk", new Color(0.47f, 0.47f, 0.45f), 0f, 0.05f);
                 // Walkways are 1.5 m strips, 3 cm thick, along the lot's edges and the paving's
                 // west side; none has a collider.
-                Box(root, "WalkN", MainX0, MainX1, MainZ1 - 1.5f, MainZ1, TopY + 0f, TopY + 0.03f, asph, false);
-                Box(root, "WalkW", MainX0, RampX1, MainZ0 + 1.5f, MainZ1 - 1.5f, TopY + 0f, TopY + 0.03f, asph, false);
-                Box(root, "WalkE", MainX1 - 1.5f, MainX1, LinkZ0 + 1.5f, MainZ1 - 1.5f, TopY + 0f, TopY + 0.03f, asph, false);
-                Box(root, "WalkS", LinkX0, LinkX1, LinkZ0, LinkZ0 + 1.5f, TopY + 0f, TopY + 0.03f, asph, false);
-                Box(root, "WalkLinkW", LinkX0, -0.5f, LinkZ0 + 1.5f, MainZ0, TopY + 0f, TopY + 0.03f, asph, false);
-                Box(root, "WalkMainS", MainX0, -0.5f, MainZ0, MainZ0 + 1.5f, TopY + 0f, TopY + 0.03f, asph, false);
+                Box(root, "WalkN", MainX0, MainX1, MainZ1 - 1.5f, MainZ1, TopY, TopY + 0.03f, asph, false);
+                Box(root, "WalkW", MainX0, RampX1, MainZ0 + 1.5f, MainZ1 - 1.5f, TopY, TopY + 0.03f, asph, false);
+                Box(root, "WalkE", MainX1 - 1.5f, MainX1, LinkZ0 + 1.5f, MainZ1 - 1.5f, TopY, TopY + 0.03f, asph, false);
+                Box(root, "WalkS", LinkX0, LinkX1, LinkZ0, LinkZ0 + 1.5f, TopY, TopY + 0.03f, asph, false);
+                Box(root, "WalkLinkW", LinkX0, -0.5f, LinkZ0 + 1.5f, MainZ0, TopY, TopY + 0.03f, asph, false);
+                Box(root, "WalkMainS", MainX0, -0.5f, MainZ0, MainZ0 + 1.5f, TopY, TopY + 0.03f, asph, false);
 
                 MakeSign(root);
                 try { LotLights(root); }
@@ -1607,7 +1606,7 @@ namespace MansionBuild
             }
 
             // Past here the player is within 3.2 m of the sign of an unowned lot.
-            if (Owned || Vector3.Distance(pp, _sign) > 3.2f || Owned)
+            if (Owned || Vector3.Distance(pp, _sign) > 3.2f)
                 return;
             if (PrivonorCommon.FortifyApi.IsGuest)
             {
