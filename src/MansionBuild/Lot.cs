@@ -254,14 +254,14 @@ namespace MansionBuild
             }
         }
 
-                /// <summary>
-                /// Places six lamps, each as its own MB_Lamp_n child of t, with a collider only on
-                /// the post and an unshadowed point light under the head, and records each in Lamps
-                /// for LampTick. pt is the post base offset from t's position and is used as a
-                /// local position, which matches world space while t is unrotated and unscaled, as
-                /// Root is.
-                /// </summary>
-                static void LotLights(Transform t)
+        /// <summary>
+        /// Places six lamps, each as its own MB_Lamp_n child of t, with a collider only on
+        /// the post and an unshadowed point light under the head, and records each in Lamps
+        /// for LampTick. pt is the post base offset from t's position and is used as a
+        /// local position, which matches world space while t is unrotated and unscaled, as
+        /// Root is.
+        /// </summary>
+        static void LotLights(Transform t)
         {
             Lamps.Clear();
             // base plate, pole, arm toward the lot and a head with a glowing lens
@@ -873,14 +873,14 @@ namespace MansionBuild
             return 99;
         }
 
-            /// <summary>
-            /// For each child named with EMC Merge under parentName, switches the fence from the
-            /// merged renderers to the separate Brick Fence segments beside it. For each active
-            /// segment it keeps one detail level, turns off the other copies and the helper meshes,
-            /// and disables the segment's LODGroup. It then turns on the kept renderers and turns
-            /// off everything under the merge, recording every change in the undo lists.
-            /// </summary>
-            static void UnmergeFence(string parentName)
+        /// <summary>
+        /// For each child named with EMC Merge under parentName, switches the fence from the
+        /// merged renderers to the separate Brick Fence segments beside it. For each active
+        /// segment it keeps one detail level, turns off the other copies and the helper meshes,
+        /// and disables the segment's LODGroup. It then turns on the kept renderers and turns
+        /// off everything under the merge, recording every change in the undo lists.
+        /// </summary>
+        static void UnmergeFence(string parentName)
         {
             foreach (Transform merge in UnityEngine.Object.FindObjectsOfType<Transform>())
             {
@@ -894,9 +894,9 @@ namespace MansionBuild
                 Renderer firstMerged = null;
                 foreach (var hr in merge.GetComponentsInChildren<Renderer>(true))
                     if (hr.enabled)
-                        {
-                            firstMerged = hr;
-                            break;
+                    {
+                        firstMerged = hr;
+                        break;
                     }
 
                 var kept = new List<Renderer>();
@@ -915,26 +915,26 @@ namespace MansionBuild
                             // Helper-material meshes are turned off at once; the rest become
                             // candidates in own.
                             if (Helper(r))
-                        { if (r.enabled) { r.enabled = false; _rOff.Add(r); off++; } }
+                            { if (r.enabled) { r.enabled = false; _rOff.Add(r); off++; } }
                             else
                                 own.Add(r);
                         }
                     if (own.Count == 0)
                         continue;
-                        // keep the segment's LOD0 renderers, or failing that its nearest level
-                        var keep = new HashSet<IntPtr>();
-                        var lg = seg.GetComponentInChildren<LODGroup>(true);
-                        if (lg != null)
-                        {
+                    // keep the segment's LOD0 renderers, or failing that its nearest level
+                    var keep = new HashSet<IntPtr>();
+                    var lg = seg.GetComponentInChildren<LODGroup>(true);
+                    if (lg != null)
+                    {
                         try { var lods = lg.GetLODs(); if (lods != null && lods.Length > 0)
                                 foreach (var r in lods[0].renderers)
                                     if (r != null && own.Exists(x => x.Pointer == r.Pointer))
                                         keep.Add(r.Pointer); } catch { }
-                        }
-                        // Without LOD0 data, every renderer at the lowest LodIndex is kept; e.g.
-                        // pieces named LOD1 and LOD2 keep only the LOD1 ones.
-                        if (keep.Count == 0)
-                        {
+                    }
+                    // Without LOD0 data, every renderer at the lowest LodIndex is kept; e.g.
+                    // pieces named LOD1 and LOD2 keep only the LOD1 ones.
+                    if (keep.Count == 0)
+                    {
                         int near = int.MaxValue;
                         foreach (var r in own)
                             near = Math.Min(near, LodIndex(r.name));
@@ -979,7 +979,7 @@ namespace MansionBuild
                     if (!r.enabled) continue;
                     r.enabled = false;
                     _rOff.Add(r); offM++;
-            }
+                }
                 MansionCore.Log?.Msg("Mansion: fence redrawn from " + n + " pieces (" + off + " other copies off, " + offM + " merged off; e.g. " + log + ").");
             }
         }
