@@ -2,11 +2,10 @@ using System;
 using Il2CppScheduleOne.Property;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using FishnetInstanceFinder = Il2CppFishNet.InstanceFinder;
-using FishconnectionNetworkObject = Il2CppFishNet.Object.NetworkObject;
-using FishmanagingServerServerManager = Il2CppFishNet.Managing.Server.ServerManager;
-using ScheduleOneDevUtilitiesNetworkSingleton = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Variables.VariableDatabase>;
-using ScheduleOneDevUtilitiesSingleton = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Property.PropertyManager>;
+using Il2CppFishNet;
+using Il2CppFishNet.Managing.Server;
+using Il2CppFishNet.Object;
+using Il2CppScheduleOne.DevUtilities;
 
 namespace Schedule2.Game
 {
@@ -132,9 +131,7 @@ namespace Schedule2.Game
                     PropKit.OurLoad = true;
                     try
                     {
-                    try
-                    {
-                        ScheduleOneDevUtilitiesSingleton.Instance.LoadProperty(pd, pj);
+                        Singleton<PropertyManager>.Instance.LoadProperty(pd, pj);
                         S2Game.L.Msg("Properties: " + s.Name + " loaded from the save.");
                         // The saved objects are brought back separately, once the grid has settled.
                         if (pd.Objects != null && pd.Objects.Length > 0)
@@ -148,7 +145,6 @@ namespace Schedule2.Game
                     catch (Exception ex)
                     {
                         S2Game.L.Warning("Properties: " + s.Name + " load: " + (ex.InnerException ?? ex).Message.Split('\n')[0]);
-                    }
                     }
                     finally { PropKit.OurLoad = false; }
                 }
@@ -267,7 +263,7 @@ namespace Schedule2.Game
             p.IsOwnedVariable = "S2_" + s.Code + "_Owned";
             try
             {
-                Il2CppScheduleOne.Variables.VariableDatabase db = ScheduleOneDevUtilitiesNetworkSingleton.Instance;
+                Il2CppScheduleOne.Variables.VariableDatabase db = NetworkSingleton<Il2CppScheduleOne.Variables.VariableDatabase>.Instance;
                 // Both the exact and the lowercased name are checked, so the variable is only
                 // created when neither is present.
                 if (db != null && db.VariableDict != null && !db.VariableDict.ContainsKey(p.IsOwnedVariable) && !db.VariableDict.ContainsKey(p.IsOwnedVariable.ToLower()))
@@ -406,8 +402,8 @@ namespace Schedule2.Game
             }
             catch { }
             // All three spawn points go 0.1 above the plot centre.
-            foreach (Transform tar in new Transform[] { p.SpawnPoint, p.InteriorSpawnPoint, p.NPCSpawnPoint })
-                try { if (tar != null) tar.position = anchor + Vector3.up * 0.1f; } catch { }
+            foreach (Transform point in new Transform[] { p.SpawnPoint, p.InteriorSpawnPoint, p.NPCSpawnPoint })
+                try { if (point != null) point.position = anchor + Vector3.up * 0.1f; } catch { }
             // Where staff stand when off duty, in a ring around the centre.
             if (s.Employees > 0)
             {
@@ -443,33 +439,33 @@ namespace Schedule2.Game
             try { if (!p.Grids.Contains(grid)) p.Grids.Add(grid); } catch { }
             // The grid's old tiles are replaced with a fresh set covering the plot, cloned
             // from the first of them.
-            int cols = 0, dropped = 0;
+            int made = 0, dropped = 0;
             try
             {
                 System.Collections.Generic.List<Il2CppScheduleOne.Tiles.Tile> old = new System.Collections.Generic.List<Il2CppScheduleOne.Tiles.Tile>();
                 Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Tiles.Tile>.Enumerator e = grid.Tiles.GetEnumerator();
                 while (e.MoveNext()) { Il2CppScheduleOne.Tiles.Tile t = e.Current; if (t != null) old.Add(t); }
-                Il2CppScheduleOne.Tiles.Tile src2 = old.Count > 0 ? old[0] : null;
-                if (src2 != null)
+                Il2CppScheduleOne.Tiles.Tile firstTile = old.Count > 0 ? old[0] : null;
+                if (firstTile != null)
                 {
                     // The template is cloned before the old tiles are destroyed, because they are
                     // destroyed immediately.
-                    UnityEngine.GameObject tileHold = UnityEngine.Object.Instantiate(src2.gameObject, _holder.transform);
+                    UnityEngine.GameObject tileHold = UnityEngine.Object.Instantiate(firstTile.gameObject, _holder.transform);
                     foreach (Il2CppScheduleOne.Tiles.Tile t in old) { try { grid.DeregisterTile(t); } catch { } UnityEngine.Object.DestroyImmediate(t.gameObject); dropped++; }
                     for (int ri = 0; ri < gw; ri++)
                         for (int rj = 0; rj < gd; rj++)
                         {
-                            UnityEngine.GameObject go2 = UnityEngine.Object.Instantiate(tileHold, grid.transform);
-                            go2.name = "Tile (" + ri + "," + rj + ")";
+                            UnityEngine.GameObject tileGo = UnityEngine.Object.Instantiate(tileHold, grid.transform);
+                            tileGo.name = "Tile (" + ri + "," + rj + ")";
                             // Tile (ri, rj) sits at 0.5 m steps in grid space, matching the index
                             // passed to InitializePropertyTile.
-                            go2.transform.localPosition = new Vector3(ri * 0.5f, 0f, rj * 0.5f);
-                            go2.transform.localRotation = UnityEngine.Quaternion.identity;
-                            go2.SetActive(true);
-                            Il2CppScheduleOne.Tiles.Tile np = go2.GetComponent<Il2CppScheduleOne.Tiles.Tile>();
-                            np.InitializePropertyTile(ri, rj, 0f, grid);
-                            if (!grid.Tiles.Contains(np)) grid.RegisterTile(np);
-                            cols++;
+                            tileGo.transform.localPosition = new Vector3(ri * 0.5f, 0f, rj * 0.5f);
+                            tileGo.transform.localRotation = UnityEngine.Quaternion.identity;
+                            tileGo.SetActive(true);
+                            Il2CppScheduleOne.Tiles.Tile tile = tileGo.GetComponent<Il2CppScheduleOne.Tiles.Tile>();
+                            tile.InitializePropertyTile(ri, rj, 0f, grid);
+                            if (!grid.Tiles.Contains(tile)) grid.RegisterTile(tile);
+                            made++;
                         }
                     UnityEngine.Object.Destroy(tileHold);
                     grid.SetGridSize();
@@ -482,7 +478,7 @@ namespace Schedule2.Game
             catch (Exception ex) { S2Game.L.Warning("Properties: " + s.Name + " grid: " + (ex.InnerException ?? ex).Message.Split('\n')[0]); }
             // Spawning comes last, after the copy has been given its final layout.
             Spawn(go, s.Code);
-            s.Why = "made (" + cols + " tiles, " + gw + "x" + gd + ", grid " + grid.Width + "x" + grid.Height + ", " + dropped + " old tiles out)";
+            s.Why = "made (" + made + " tiles, " + gw + "x" + gd + ", grid " + grid.Width + "x" + grid.Height + ", " + dropped + " old tiles out)";
             S2Game.L.Msg("Properties: " + s.Name + " " + s.Why + " at " + Southgate.Fmt(anchor) + ".");
         }
 
@@ -491,13 +487,13 @@ namespace Schedule2.Game
         {
             try
             {
-                FishconnectionNetworkObject no = go.GetComponent<FishconnectionNetworkObject>();
+                NetworkObject no = go.GetComponent<NetworkObject>();
                 if (no == null || no.IsSpawned) return;
                 // The high bits are fixed and the low 31 bits come from the code's hash, masked so
                 // the hash's sign bit never reaches the id.
                 no._SceneId_k__BackingField = 5995135528960262144UL | (ulong)(code.GetHashCode() & 0x7FFFFFFF);
-                FishmanagingServerServerManager sm = FishnetInstanceFinder.ServerManager;
-                if (sm != null && FishnetInstanceFinder.IsServer)
+                ServerManager sm = InstanceFinder.ServerManager;
+                if (sm != null && InstanceFinder.IsServer)
                     sm.Spawn(no, null, default(Scene));
             }
             catch (Exception ex) { S2Game.L.Warning("Properties network: " + (ex.InnerException ?? ex).Message.Split('\n')[0]); }
@@ -507,7 +503,7 @@ namespace Schedule2.Game
         {
             // A failed RecieveOwned is only logged. The list move below still happens.
             try { p.RecieveOwned(); } catch (Exception ex) { S2Game.L.Warning("Properties owned: " + ex.Message); }
-            // and moves the property into OwnedProperties.
+            // The property moves into OwnedProperties.
             try
             {
                 if (!Property.OwnedProperties.Contains(p)) Property.OwnedProperties.Add(p);
@@ -606,8 +602,8 @@ namespace Schedule2.Game
                     def.GetDefaultInstance(1), p.Grids[0], new UnityEngine.Vector2(x, y), 0, System.Guid.NewGuid().ToString(), null);
                 return "placed " + id + " -> " + (gi != null ? gi.name + " at " + gi.transform.position.ToString("F1") : "null")
                     + " | items " + p.BuildableItems.Count
-                    + " | spawned " + (p.GetComponent<FishconnectionNetworkObject>()
-                        is FishconnectionNetworkObject no && no != null && no.IsSpawned);
+                    + " | spawned " + (p.GetComponent<NetworkObject>()
+                        is NetworkObject no && no != null && no.IsSpawned);
             }
             catch (Exception ex) { return "place failed: " + (ex.InnerException ?? ex).Message.Split('\n')[0]; }
         }
