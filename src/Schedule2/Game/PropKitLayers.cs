@@ -9,8 +9,6 @@ using MelonLoader.Utils;
 using UnityEngine;
 using Grid = Il2CppScheduleOne.Tiles.Grid;
 using IO = System.IO;
-using SE = System.Exception;
-using Sys = System;
 using Object = UnityEngine.Object;
 
 namespace Schedule2.Game;
@@ -48,10 +46,10 @@ internal static class PropKitLayers
 
     /// <summary>
     /// Packs the first index into the high 32 bits and the second, as uint, into the low 32. For
-    /// example, K(3, 5) is 0x0000000300000005. Decoding with (int)(k &gt;&gt; 32) and (int)(uint)k
+    /// example, CellKey(3, 5) is 0x0000000300000005. Decoding with (int)(k &gt;&gt; 32) and (int)(uint)k
     /// also gives back negative values.
     /// </summary>
-    private static long K(int j, int k) => ((long)j << 32) | (uint)k;
+    private static long CellKey(int j, int k) => ((long)j << 32) | (uint)k;
 
     private static System.Guid GuidFor(string s)
     {
@@ -69,9 +67,9 @@ internal static class PropKitLayers
         if (string.IsNullOrEmpty(folder))
             return null;
         string trimmed = folder.TrimEnd('/', '\\');
-        var info = new StringBuilder();
+        var safeName = new StringBuilder();
         foreach (char c in System.IO.Path.GetFileName(trimmed))
-            info.Append(char.IsLetterOrDigit(c) || c == '_' || c == '-' ? c : '_');
+            safeName.Append(char.IsLetterOrDigit(c) || c == '_' || c == '-' ? c : '_');
         // 32-bit FNV-1a over the lower-cased path with forward slashes. One save reached through
         // different case or separators maps to one file, and two saves with the same folder name
         // stay apart.
@@ -85,7 +83,7 @@ internal static class PropKitLayers
         try { assembly = typeof(PropKitLayers).Assembly.GetName().Name!.Replace("EldeLio.", ""); } catch { }
         string dir = System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, "EldeLioLayers", assembly);
         System.IO.Directory.CreateDirectory(dir);
-        return System.IO.Path.Combine(dir, info + "_" + hash.ToString("x8") + ".json");
+        return System.IO.Path.Combine(dir, safeName + "_" + hash.ToString("x8") + ".json");
     }
 
     // the older location inside the save folder
@@ -132,7 +130,7 @@ internal static class PropKitLayers
                     // fall back to the file inside the save folder
                     file = OldSaveFile();
                 if (file != null && IO.File.Exists(file))
-                    _saved = Sys.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, List<string>>>>(IO.File.ReadAllText(file)) ?? _saved;
+                    _saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, List<string>>>>(IO.File.ReadAllText(file)) ?? _saved;
             }
             if (!_saved.TryGetValue(s.Code, out var floors))
                 return;
@@ -147,7 +145,7 @@ internal static class PropKitLayers
                     var parts = t.Split(',');
                     // Entries that are not two integers separated by a comma are skipped.
                     if (parts.Length == 2 && int.TryParse(parts[0], out int j) && int.TryParse(parts[1], out int k))
-                        want.Add(K(j, k));
+                        want.Add(CellKey(j, k));
                 }
                 Layer l = Get(s, key, true);
                 if (l != null)
@@ -159,7 +157,7 @@ internal static class PropKitLayers
             if (restored > 0)
                 S2Game.L.Msg("Properties: " + s.Name + " upper floor placement: " + restored + " layer(s) back from the save.");
         }
-        catch (SE e) { S2Game.L.Warning("Properties: " + s.Name + " layers restore: " + e.Message); }
+        catch (Exception e) { S2Game.L.Warning("Properties: " + s.Name + " layers restore: " + e.Message); }
     }
 
     // HoldTheFort is optional, so its placement list is read by reflection
@@ -291,7 +289,7 @@ internal static class PropKitLayers
                 {
                     Rebuild(s);
                 }
-                catch (SE e) { S2Game.L.Warning("Properties: " + s.Name + " layers: " + e.Message); }
+                catch (Exception e) { S2Game.L.Warning("Properties: " + s.Name + " layers: " + e.Message); }
     }
 
     private static Grid Base(PropKit.Spec s)
@@ -353,7 +351,7 @@ internal static class PropKitLayers
                     // tolerance.
                     if (Mathf.Abs(lp.x) <= 1.01f && Mathf.Abs(lp.z) <= 1.01f)
                         // the cell centre lies under this piece
-                        set.Add(K(i, j));
+                        set.Add(CellKey(i, j));
                 }
         }
 
@@ -406,11 +404,11 @@ internal static class PropKitLayers
             foreach (var kv in cur)
                 if (!want.ContainsKey(kv.Key))
                     Sync(kv.Value, new HashSet<long>(), true);
-        Bounds(s);
+        GrowBounds(s);
     }
 
     // grow the prop's bounds colliders to 3.5 above the highest occupied layer; never shrink below the committed height
-    private static void Bounds(PropKit.Spec s)
+    private static void GrowBounds(PropKit.Spec s)
     {
         if (!Layers.TryGetValue(s.Code, out var floors) || floors.Count == 0)
             return;
@@ -446,7 +444,7 @@ internal static class PropKitLayers
         catch { }
     }
 
-    private static Vector2Int Base(Grid layer)
+    private static Vector2Int BaseSize(Grid layer)
     {
         foreach (var s in PropKit.Specs.Values)
         {
@@ -493,7 +491,7 @@ internal static class PropKitLayers
             if (Il2Cpp.GUIDManager.GetObject<Grid>(li) != g)
                 g.SetGUID(li);
         }
-        catch (SE e) { S2Game.L.Warning("Properties: layer id: " + e.Message); }
+        catch (Exception e) { S2Game.L.Warning("Properties: layer id: " + e.Message); }
         try
         {
             // Appended, so the base grid stays at Grids[0] where Base reads it.
@@ -623,7 +621,7 @@ internal static class PropKitLayers
         if (!changed)
             return;
         // grow to the base's size and redo the coordinate lookups
-        var bs = Base(l.G);
+        var bs = BaseSize(l.G);
         try
         {
             l.G._Width_k__BackingField = bs.x;
@@ -639,7 +637,7 @@ internal static class PropKitLayers
                 if (kv.Value != null)
                     l.G.CoordinateTilePairs.Add(new CoordinateTilePair { coord = new Coordinate((int)(kv.Key >> 32), (int)(uint)kv.Key), tile = kv.Value });
         }
-        catch (SE e) { S2Game.L.Warning("Properties: layer tiles: " + e.Message); }
+        catch (Exception e) { S2Game.L.Warning("Properties: layer tiles: " + e.Message); }
         try
         {
             l.G._coordinateToTile?.Clear();
@@ -649,7 +647,7 @@ internal static class PropKitLayers
         {
             l.G.ProcessCoordinateDataPairs();
         }
-        catch (SE e) { S2Game.L.Warning("Properties: layer lookup: " + e.Message); }
+        catch (Exception e) { S2Game.L.Warning("Properties: layer lookup: " + e.Message); }
         // Restore passes false, so loading alone never schedules a write.
         if (save)
         {
@@ -686,9 +684,9 @@ internal static class PropKitLayers
                 }
                 all[s.Key] = d;
             }
-            IO.File.WriteAllText(file, Sys.Text.Json.JsonSerializer.Serialize(all));
+            IO.File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(all));
         }
-        catch (SE e) { S2Game.L.Warning("Properties: layers write: " + e.Message); }
+        catch (Exception e) { S2Game.L.Warning("Properties: layers write: " + e.Message); }
     }
 
     /// <summary>
@@ -697,8 +695,8 @@ internal static class PropKitLayers
     internal static string DevPlace(string code, string id)
     {
         // A short code gets the ws_mb_ prefix.
-        if (!code.StartsWith("ws_mb_"))
-            code = "ws_mb_" + code;
+        if (!code.StartsWith(PropKit.Prefix))
+            code = PropKit.Prefix + code;
         if (!Layers.TryGetValue(code, out var floors) || floors.Count == 0)
             return "no layers on " + code;
         Layer top = null;
