@@ -15,7 +15,7 @@ namespace Schedule2.Game
     /// <summary>
     /// Fmt rounds x and z to whole numbers and keeps one decimal for y.
     /// </summary>
-    internal static class Southgate
+    internal static class Coords
     {
         // "(123, 6, 78)" — for the log, to record a place where it is found.
         internal static string Fmt(UnityEngine.Vector3 v)

@@ -479,7 +479,7 @@ namespace Schedule2.Game
             // Spawning comes last, after the copy has been given its final layout.
             Spawn(go, s.Code);
             s.Why = "made (" + made + " tiles, " + gw + "x" + gd + ", grid " + grid.Width + "x" + grid.Height + ", " + dropped + " old tiles out)";
-            S2Game.L.Msg("Properties: " + s.Name + " " + s.Why + " at " + Southgate.Fmt(anchor) + ".");
+            S2Game.L.Msg("Properties: " + s.Name + " " + s.Why + " at " + Coords.Fmt(anchor) + ".");
         }
 
         // Gives the copy a scene id derived from its code and spawns it on the server.
