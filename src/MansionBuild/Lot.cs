@@ -268,16 +268,16 @@ namespace MansionBuild
             Material pole = PrivonorCommon.FortifyApi.Mat("mb_lamp_pole", new Color(0.19f, 0.20f, 0.21f), 0.6f, 0.4f);
             Material head = PrivonorCommon.FortifyApi.Mat("mb_lamp_head", new Color(0.22f, 0.23f, 0.24f), 0.3f, 0.45f);
             Material lens = PrivonorCommon.FortifyApi.Glow("mb_lamp_lens", new Color(1f, 0.88f, 0.62f));
-            // y0 is the main lot's centre, (3, TopY, 154); p0 is a yard point at x 8, midway
+            // lotCentre is the main lot's centre, (3, TopY, 154); yardPoint is at x 8, midway
             // between LinkZ0 and MainZ0. The arms point toward these.
-            Vector3 c = t.position, y0 = new Vector3((MainX0 + MainX1) * 0.5f, TopY, 154f), p0 = new Vector3(8f, TopY, (LinkZ0 + MainZ0) * 0.5f);
+            Vector3 c = t.position, lotCentre = new Vector3((MainX0 + MainX1) * 0.5f, TopY, 154f), yardPoint = new Vector3(8f, TopY, (LinkZ0 + MainZ0) * 0.5f);
             // Four posts stand 0.75 m inside the main lot's corners and two on the yard's south
-            // edge. Example: the post at (-11.25, 169.25) aims at y0, giving dir along (14.25, 0,
+            // edge. Example: the post at (-11.25, 169.25) aims at lotCentre, giving dir along (14.25, 0,
             // -15.25) normalised and a yaw near 137 degrees.
             var posts = new (float x, float z, Vector3 toward)[]
             {
-                (-11.25f, 169.25f, y0), (17.25f, 169.25f, y0), (-11.25f, 138.75f, y0), (17.25f, 138.75f, y0),
-                (-1.25f, LinkZ0 + 0.75f, p0), (17.25f, LinkZ0 + 0.75f, p0)
+                (-11.25f, 169.25f, lotCentre), (17.25f, 169.25f, lotCentre), (-11.25f, 138.75f, lotCentre), (17.25f, 138.75f, lotCentre),
+                (-1.25f, LinkZ0 + 0.75f, yardPoint), (17.25f, LinkZ0 + 0.75f, yardPoint)
             };
             int n = 0;
             foreach (var s in posts)
